@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Passwords
+{
+    public partial class App : Application
+    {
+    }
+}
