@@ -442,6 +442,7 @@ namespace Passwords
             _selectedEntry = null;
             _isNewEntry = true;
             _isEditMode = true;
+            _isPasswordVisible = true;
 
             ClearDetailsForm();
             SetFormEditable(true);
