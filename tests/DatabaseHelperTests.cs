@@ -43,14 +43,14 @@ namespace Passwords.Tests
         {
             var db = new DatabaseHelper(_path);
             byte[] key = CryptoHelper.GenerateRandomBytes(32);
-            foreach (var (title, pass) in new[] { ("zeta", "clave-z"), ("Alfa", "clave-a"), ("beta", "clave-b") })
+            foreach (var (title, pass) in new[] { ("Zeta", "clave-z"), ("alfa", "clave-a"), ("Beta", "clave-b") })
             {
                 string encrypted = CryptoHelper.Encrypt(pass, key, out string iv);
                 db.AddEntry(new VaultEntry { Title = title, Username = "ana", EncryptedPassword = encrypted, Iv = iv, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
             }
 
             var entries = db.GetEntries();
-            Assert.Equal(new[] { "Alfa", "beta", "zeta" }, entries.Select(e => e.Title));
+            Assert.Equal(new[] { "alfa", "Beta", "Zeta" }, entries.Select(e => e.Title));
             Assert.Equal(new[] { "clave-a", "clave-b", "clave-z" }, entries.Select(e => CryptoHelper.Decrypt(e.EncryptedPassword, key, e.Iv)));
 
             var beta = entries[1];
@@ -61,7 +61,7 @@ namespace Passwords.Tests
             db.DeleteEntry(entries[2].Id);
 
             var after = db.GetEntries();
-            Assert.Equal(new[] { "Alfa", "Banco" }, after.Select(e => e.Title));
+            Assert.Equal(new[] { "alfa", "Banco" }, after.Select(e => e.Title));
             Assert.Equal("Tarjeta", after[1].Category);
             Assert.Equal("[FAV]pin", after[1].Notes);
             Assert.Equal("clave-b", CryptoHelper.Decrypt(after[1].EncryptedPassword, key, after[1].Iv));
