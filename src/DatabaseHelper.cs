@@ -10,8 +10,7 @@ namespace Passwords
 
         public DatabaseHelper(string dbPath = "vault.db")
         {
-            string connectionStringBuilder = $"Data Source={dbPath};Pooling=False";
-            _connectionString = connectionStringBuilder;
+            _connectionString = $"Data Source={dbPath};Pooling=False";
             InitializeDatabase();
         }
 

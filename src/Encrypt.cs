@@ -7,7 +7,6 @@ namespace Passwords
     {
         public static string encrypt(string ServerName)
         {
-            byte[] b = new byte[ServerName.Length];
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(ServerName));
         }
         public static string Decrypt(string Servername)
