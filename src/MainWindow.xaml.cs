@@ -296,7 +296,7 @@ namespace Passwords
             }
             catch (Exception ex)
             {
-                ((Storyboard)Resources["RotateScanner"]).Stop();
+                storyboard.Stop();
                 LblBioStatus.Text = "Error en escaneo";
                 LblBioStatus.Foreground = Brushes.Tomato;
                 MessageBox.Show($"Error en autenticación biométrica: {ex.Message}", "Error de Autenticación", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -551,8 +551,7 @@ namespace Passwords
                 _allEntries = _db.GetEntries();
                 FilterEntries();
 
-                string selectTitle = title;
-                var match = _filteredEntries.FirstOrDefault(x => x.Title == selectTitle);
+                var match = _filteredEntries.FirstOrDefault(x => x.Title == title);
                 if (match != null)
                 {
                     LstEntries.SelectedItem = match;
@@ -824,8 +823,7 @@ namespace Passwords
 
                 try
                 {
-                    string fullPath = System.IO.Path.GetFullPath("vault.db");
-                    LblDbLocation.Text = fullPath;
+                    LblDbLocation.Text = System.IO.Path.GetFullPath("vault.db");
                 }
                 catch
                 {
