@@ -911,11 +911,11 @@ namespace Passwords
 
                     // Step 1: Validate the source file is a valid SQLite DB with expected tables
                     bool isValidDb = false;
-                    string tempMasterPath = Path.Combine(Path.GetTempPath(), $"temp_verify_{Guid.NewGuid()}.db");
+                    string tempVerifyPath = Path.Combine(Path.GetTempPath(), $"temp_verify_{Guid.NewGuid()}.db");
                     try
                     {
-                        File.Copy(sourcePath, tempMasterPath, overwrite: true);
-                        using (var testConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={tempMasterPath};Pooling=False"))
+                        File.Copy(sourcePath, tempVerifyPath, overwrite: true);
+                        using (var testConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={tempVerifyPath};Pooling=False"))
                         {
                             testConnection.Open();
                             string checkTablesQuery = @"
@@ -942,7 +942,7 @@ namespace Passwords
                         try
                         {
                             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-                            if (File.Exists(tempMasterPath)) File.Delete(tempMasterPath);
+                            if (File.Exists(tempVerifyPath)) File.Delete(tempVerifyPath);
                         }
                         catch { }
                     }
